@@ -200,7 +200,7 @@ namespace SharpProxyService {
         public override PluginType TheType
         {
             get {
-                return PluginType.ResponseFilter;
+                return PluginType.ACL;
             }
         }
 

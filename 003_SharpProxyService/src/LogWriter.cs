@@ -6,8 +6,6 @@ using System.Data;
 
 
 using SharpProxyService;
-using SharpProxyConfigurator;
-using SharpProxySupport;
 
 
 namespace SharpProxyService
@@ -234,7 +232,7 @@ namespace SharpProxyService
       
         public override SharpProxyPlugin.PluginType TheType
         {
-            get { return SharpProxyPlugin.PluginType.LOGGING; }
+            get { return SharpProxyPlugin.PluginType.DATA_MINER; }
         }
 
         public override void Show_Setting_For_User_To_Edit(Form TheMDIParent_Form)

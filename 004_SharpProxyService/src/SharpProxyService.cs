@@ -469,7 +469,7 @@ namespace SharpProxyService
                     {
                         try
                         {
-                            pg.OnUnPlug(SharpProxyPlugin.UnplugReason.ProxyShuttingDown);
+                            pg.OnUnPlug(SharpProxyPlugin.UnplugReason.ProxyIsShuttingDown);
                         }
                         catch
                         {}

@@ -4,7 +4,6 @@ using System.Net;
 using System.Data;
 using System.Runtime.CompilerServices;
 using System.Reflection;
-using PluginCoreInterface;
 using System.Diagnostics;
 using System.Threading;
 namespace SharpProxyService
