@@ -65,27 +65,27 @@ namespace SharpProxyService
             // be sure to tell system that we are running
             base.OnStart(args);
 
-            string CurrentCommand = Environment.CommandLine.Replace("\"","");
+            string CurrentCommand = typeof(SharpProxyService).Assembly.Location;
 
             // Get the directory of the executable
-            string[] PathParts = CurrentCommand.Split(Convert.ToChar(@"\"));
+            string[] PathParts = CurrentCommand.Split(Path.DirectorySeparatorChar);
             for (int i = 0; i < PathParts.GetUpperBound(0); i++)
             {
-                CWD += PathParts[i] + @"\";
+                CWD += PathParts[i] + "/";
             }
             CWD = CWD.Substring(0, CWD.Length - 1);
 
-            MyConfig = new Config(CWD+@"\proxysettings.xml");
+            MyConfig = new Config(CWD+"/proxysettings.xml");
             MyConfig.LoadOrSetDefaults();
 
-            if (!Directory.Exists(CWD + @"\InnerServices"))
-                Directory.CreateDirectory(CWD + @"\InnerServices");
+            if (!Directory.Exists(CWD + "/InnerServices"))
+                Directory.CreateDirectory(CWD + "/InnerServices");
 
-            if (!Directory.Exists(CWD + @"\Plugins"))
-                Directory.CreateDirectory(CWD + @"\Plugins");
+            if (!Directory.Exists(CWD + "/Plugins"))
+                Directory.CreateDirectory(CWD + "/Plugins");
 
-            if (!Directory.Exists(CWD + @"\Logs"))
-                Directory.CreateDirectory(CWD + @"\Logs");
+            if (!Directory.Exists(CWD + "/Logs"))
+                Directory.CreateDirectory(CWD + "/Logs");
 
             LoadPlugins();
 
@@ -173,15 +173,15 @@ namespace SharpProxyService
                                 RCO_C = (RemoteConfigurationObject)Activator.GetObject(typeof(RemoteConfigurationObject), "tcp://" + e.Argument.ToString() + "/RemoteConfigurationObject");
                                 RCO_C.SendCommand("CORE", "RECV CONFIG", MyConfig.DS);
 
-                                foreach (string f in Directory.GetFiles(CWD + @"\Plugins"))
+                                foreach (string f in Directory.GetFiles(CWD + "/Plugins"))
                                 {
-                                    RCO_C.SendCommand("CORE", "RECV PLUGIN:" + f.Replace(CWD + @"\Plugins\", ""), File.ReadAllBytes(f));
+                                    RCO_C.SendCommand("CORE", "RECV PLUGIN:" + f.Replace(CWD + "/Plugins/", ""), File.ReadAllBytes(f));
                                 }
 
 
-                                foreach (string f in Directory.GetFiles(CWD + @"\InnerServices"))
+                                foreach (string f in Directory.GetFiles(CWD + "/InnerServices"))
                                 {
-                                    RCO_C.SendCommand("CORE", "RECV SERVICE:" + f.Replace(CWD + @"\InnerServices\", ""), File.ReadAllBytes(f));
+                                    RCO_C.SendCommand("CORE", "RECV SERVICE:" + f.Replace(CWD + "/InnerServices/", ""), File.ReadAllBytes(f));
                                 }
 
                                 RCO_C.SendCommand("CORE", "LOAD ALL", null);
@@ -277,7 +277,7 @@ namespace SharpProxyService
         {
             List<SharpProxyPlugin> ToPlug = new List<SharpProxyPlugin>();
 
-            foreach (string f in Directory.GetFiles(CWD + @"\plugins","*.dll"))
+            foreach (string f in Directory.GetFiles(CWD + "/Plugins","*.dll"))
             {
                 try
                 {
@@ -353,7 +353,7 @@ namespace SharpProxyService
                 }
             }
 
-            foreach (string f in Directory.GetFiles(CWD + @"\InnerServices", "*.dll"))
+            foreach (string f in Directory.GetFiles(CWD + "/InnerServices", "*.dll"))
             {
                 try
                 {
@@ -547,18 +547,18 @@ namespace SharpProxyService
         {
             FileStream fserr = null;
             FileStream fspls = null;
-            if (!Directory.Exists(CWD + @"\logs"))
+            if (!Directory.Exists(CWD + "/Logs"))
             {
-                Directory.CreateDirectory(CWD + @"\logs");
+                Directory.CreateDirectory(CWD + "/Logs");
             }
             int Year=DateTime.Now.Year;
             int Mon=DateTime.Now.Month;
 
             try
             {
-                fspls=File.Open(CWD + @"\logs\" + Year + "_" + Mon + "_"+"plugins.log.txt", FileMode.Append, FileAccess.Write, FileShare.Read);
+                fspls=File.Open(CWD + "/Logs/" + Year + "_" + Mon + "_"+"plugins.log.txt", FileMode.Append, FileAccess.Write, FileShare.Read);
                 
-                fserr = File.Open(CWD + @"\logs\"+Year+"_"+Mon+"_"+"errors.log.txt", FileMode.Append, FileAccess.Write, FileShare.Read);
+                fserr = File.Open(CWD + "/Logs/"+Year+"_"+Mon+"_"+"errors.log.txt", FileMode.Append, FileAccess.Write, FileShare.Read);
                 
                 while (true)
                 {
@@ -569,8 +569,8 @@ namespace SharpProxyService
                         Mon = DateTime.Now.Month;
                         fspls.Close();
                         fserr.Close();
-                        fspls = File.Open(CWD + @"\logs\" + Year + "_" + Mon + "_" + "plugins.log.txt", FileMode.Append, FileAccess.Write, FileShare.Read);
-                        fserr = File.Open(CWD + @"\logs\" + Year + "_" + Mon + "_" + "errors.log.txt", FileMode.Append, FileAccess.Write, FileShare.Read);
+                        fspls = File.Open(CWD + "/Logs/" + Year + "_" + Mon + "_" + "plugins.log.txt", FileMode.Append, FileAccess.Write, FileShare.Read);
+                        fserr = File.Open(CWD + "/Logs/" + Year + "_" + Mon + "_" + "errors.log.txt", FileMode.Append, FileAccess.Write, FileShare.Read);
                     }
 
                     lock (ERRORS_LOG)
