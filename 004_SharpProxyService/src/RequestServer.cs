@@ -1,7 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace SharpProxyService
@@ -19,6 +21,8 @@ namespace SharpProxyService
         private Socket ServerSocket;
         private Proxy PS = SharpProxyService.PS;
         private byte[] Buffer = new byte[8192];
+        private Stopwatch Clock;
+        private string FtpPending = "";
 
         public RequestServer(Socket _ClientSocket)
         {
@@ -38,7 +42,12 @@ namespace SharpProxyService
                 // A plug-in that closed the client socket has answered the request itself.
                 if (CurrentRequest.ClientSocket.Connected)
                 {
-                    ServeHttp(Rest);
+                    if (CurrentRequest.Method.ToUpper().Equals("CONNECT"))
+                        ServeConnect(Rest);
+                    else if (CurrentRequest.CommandsNeedToSentToFTP != null)
+                        ServeFtp();
+                    else
+                        ServeHttp(Rest);
                 }
                 PS._Request_Served(CurrentRequest);
             }
@@ -108,6 +117,8 @@ namespace SharpProxyService
                 SendToServer(Buffer, Count);
             }
 
+            // The answer goes to the client until the server closes; its head fills
+            // ServerHeadersFields.
             MemoryStream ServerHead = new MemoryStream();
             int Read;
             while ((Read = ServerSocket.Receive(Buffer)) > 0)
@@ -124,6 +135,116 @@ namespace SharpProxyService
                     }
                 }
                 SendToClient(Buffer, Read);
+            }
+        }
+
+        /// <summary>
+        /// CONNECT host:port: after the answer to the client, bytes go both ways until either
+        /// side closes.
+        /// </summary>
+        private void ServeConnect(byte[] Rest)
+        {
+            ConnectServer();
+            byte[] Established = Encoding.ASCII.GetBytes("HTTP/1.0 200 Connection established\r\n\r\n");
+            SendToClient(Established, Established.Length);
+            SendToServer(Rest, Rest.Length);
+
+            Thread Upstream = new Thread(new ThreadStart(delegate
+            {
+                byte[] Up = new byte[8192];
+                try
+                {
+                    int Count;
+                    while ((Count = ClientSocket.Receive(Up)) > 0)
+                    {
+                        PS._Recieving_From_Client(Up, Count, CurrentRequest);
+                        SendToServer(Up, Count);
+                    }
+                    ServerSocket.Shutdown(SocketShutdown.Both);
+                }
+                catch
+                { }
+            }));
+            Upstream.IsBackground = true;
+            Upstream.Start();
+
+            int Read;
+            while ((Read = ServerSocket.Receive(Buffer)) > 0)
+            {
+                PS._Recieving_From_Server(Buffer, Read, CurrentRequest);
+                SendToClient(Buffer, Read);
+            }
+        }
+
+        /// <summary>
+        /// ftp:// URLs: logs in with the commands that ProxyRequest queued, then fetches the file
+        /// (or the listing of a folder) over a passive data connection.
+        /// </summary>
+        private void ServeFtp()
+        {
+            ConnectServer();
+            string Reply = ReadFtpReply();
+            while (CurrentRequest.CommandsNeedToSentToFTP.Count > 0)
+            {
+                SendFtp(CurrentRequest.CommandsNeedToSentToFTP.Dequeue());
+                Reply = ReadFtpReply();
+            }
+
+            Match Address = Regex.Match(Reply, @"(\d+),(\d+),(\d+),(\d+),(\d+),(\d+)");
+            if (!Reply.StartsWith("227") || !Address.Success)
+                throw new IOException("no passive address in the FTP reply " + Reply);
+            string DataHost = Address.Groups[1] + "." + Address.Groups[2] + "." + Address.Groups[3] + "." + Address.Groups[4];
+            int DataPort = int.Parse(Address.Groups[5].Value) * 256 + int.Parse(Address.Groups[6].Value);
+
+            SendFtp("TYPE I\r\n");
+            ReadFtpReply();
+            using (Socket Data = new TcpClient(DataHost, DataPort).Client)
+            {
+                SendFtp((CurrentRequest.FileName.EndsWith("/") ? "LIST " : "RETR ") + CurrentRequest.FileName + "\r\n");
+                ReadFtpReply();
+                byte[] Ok = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\n\r\n");
+                SendToClient(Ok, Ok.Length);
+                int Read;
+                while ((Read = Data.Receive(Buffer)) > 0)
+                {
+                    SendToClient(Buffer, Read);
+                }
+            }
+            ReadFtpReply();
+            SendFtp("QUIT\r\n");
+        }
+
+        private void SendFtp(string Command)
+        {
+            ServerSocket.Send(Encoding.ASCII.GetBytes(Command));
+        }
+
+        /// <summary>
+        /// Reads the control connection up to the last line of the next reply ("nnn text") and
+        /// returns it; a 4xx or 5xx reply ends the request.
+        /// </summary>
+        private string ReadFtpReply()
+        {
+            while (true)
+            {
+                int End;
+                while ((End = FtpPending.IndexOf("\r\n")) >= 0)
+                {
+                    string Line = FtpPending.Substring(0, End);
+                    FtpPending = FtpPending.Substring(End + 2);
+                    if (Line.Length > 3 && char.IsDigit(Line[0]) && Line[3] == ' ')
+                    {
+                        if (Line[0] == '4' || Line[0] == '5')
+                            throw new IOException("the FTP server answered " + Line);
+                        return Line;
+                    }
+                }
+                byte[] Control = new byte[1024];
+                int Count = ServerSocket.Receive(Control);
+                if (Count == 0)
+                    throw new IOException("the FTP server closed the connection");
+                PS._Recieving_From_FTP_Server(Control, Count, CurrentRequest);
+                FtpPending += Encoding.ASCII.GetString(Control, 0, Count);
             }
         }
 
@@ -156,11 +277,30 @@ namespace SharpProxyService
             CurrentRequest.BytesUploaded += Count;
         }
 
+        /// <summary>
+        /// With CurrentSpeedLimit above 0, sends at most that many bytes a second, counted from
+        /// the first byte sent to the client.
+        /// </summary>
         private void SendToClient(byte[] Data, int Count)
         {
             PS._Sending_To_Client(Data, Count, CurrentRequest);
-            ClientSocket.Send(Data, 0, Count, SocketFlags.None);
-            CurrentRequest.BytesDownloaded += Count;
+            if (Clock == null)
+                Clock = Stopwatch.StartNew();
+            int Sent = 0;
+            while (Sent < Count)
+            {
+                long Limit = CurrentRequest.CurrentSpeedLimit;
+                int Piece = Limit > 0 ? (int)Math.Min(Count - Sent, Limit) : Count - Sent;
+                ClientSocket.Send(Data, Sent, Piece, SocketFlags.None);
+                Sent += Piece;
+                CurrentRequest.BytesDownloaded += Piece;
+                if (Limit > 0)
+                {
+                    long Due = CurrentRequest.BytesDownloaded * 1000 / Limit - Clock.ElapsedMilliseconds;
+                    if (Due > 0)
+                        Thread.Sleep((int)Due);
+                }
+            }
         }
 
         private void CloseSockets()

@@ -42,6 +42,7 @@ namespace SharpProxyService.Tests
                 File.Copy(F, To);
             }
             File.WriteAllText(Path.Combine(Dir, "proxysettings.xml"), "<CONFIG><SETTINGS><IP>127.0.0.1</IP><PORT>" + Port + "</PORT><CONFIGPORT>" + ConfigPort + "</CONFIGPORT><ALLOWCONFIGFROMIP>127.0.0.1</ALLOWCONFIGFROMIP></SETTINGS></CONFIG>");
+            Directory.CreateDirectory(Dir + "/Plugins");
             Prepare?.Invoke(Dir);
             Run("mono-service", "-l:" + Dir + "/lock " + Dir + "/SharpProxyService.exe");
             WaitFor(() => File.Exists(Dir + "/lock") && PluginsLog.Contains("Binded proxy to") && PluginsLog.Contains("configurator on port"));
@@ -118,7 +119,7 @@ namespace SharpProxyService.Tests
         {
             MemoryStream M = new MemoryStream();
             S.CopyTo(M);
-            return Encoding.ASCII.GetString(M.ToArray());
+            return Encoding.GetEncoding("ISO-8859-1").GetString(M.ToArray());
         }
 
         public void Dispose()
