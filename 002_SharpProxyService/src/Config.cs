@@ -130,14 +130,14 @@ namespace SharpProxyService
 
             // Saved files are used only when both exist; if either is missing, both lists fall
             // back to the defaults and both files are rewritten.
-            if ((File.Exists(CWD + "\\black_url_list.txt")) && (File.Exists(CWD + "\\white_url_list.txt")))
+            if ((File.Exists(CWD + "/black_url_list.txt")) && (File.Exists(CWD + "/white_url_list.txt")))
             {
                 // If a read fails, the error is swallowed and the lists stay empty or partly
                 // loaded, with nothing saved.
                 try
                 {
-                    BlackList = File.ReadAllText(CWD + "\\black_url_list.txt");
-                    WhiteList = File.ReadAllText(CWD + "\\white_url_list.txt");
+                    BlackList = File.ReadAllText(CWD + "/black_url_list.txt");
+                    WhiteList = File.ReadAllText(CWD + "/white_url_list.txt");
                 }
                 catch
                 {
@@ -161,8 +161,8 @@ namespace SharpProxyService
         {
             try
             {
-                File.WriteAllText(CWD + "\\black_url_list.txt", BlackList);
-                File.WriteAllText(CWD + "\\white_url_list.txt", WhiteList);
+                File.WriteAllText(CWD + "/black_url_list.txt", BlackList);
+                File.WriteAllText(CWD + "/white_url_list.txt", WhiteList);
             }
             catch
             {

@@ -18,6 +18,8 @@ namespace SharpProxyService.Tests
                     Assert.True(Directory.Exists(Path.Combine(Host.Dir, D)), D);
                 Assert.Contains("Binded proxy to 127.0.0.1:" + Host.Port, Host.PluginsLog);
                 Assert.Contains("Binded configurator on port " + Host.ConfigPort, Host.PluginsLog);
+                Assert.Contains("Loaded with index 2:\r\nAD Killer Basic\r\n", Host.PluginsLog);
+                Assert.True(File.Exists(Host.Dir + "/black_url_list.txt") && File.Exists(Host.Dir + "/white_url_list.txt"));
             }
         }
 
