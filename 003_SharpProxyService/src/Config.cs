@@ -82,7 +82,7 @@ namespace SharpProxyService
             CurrYear = DateTime.Now.Year;
             CurrMonth = DateTime.Now.Month;
             // Reopens when the month changes, so each month gets its own file, for example
-            // LOGS\2024_3.txt; the month is not zero-padded.
+            // Logs/2024_3.txt; the month is not zero-padded.
             if (this.Year != CurrYear || this.Month != CurrMonth || this.FS == null)
             {
                 this.Year = CurrYear;

@@ -89,9 +89,9 @@ namespace SharpProxyService
        
         public override void LoadPluginSettings(string CWD)
         {
-            // Settings live in "<CWD>\Log writer basic.xml" and logs in "<CWD>\LOGS\", which the
-            // Config constructor creates if absent.
-            MyConfig = new Config(CWD + @"\"+this.PluginName+".xml", CWD + @"\LOGS\");
+            // Settings live in "<CWD>/Log writer basic.xml" and logs in the service's "<CWD>/Logs/",
+            // which the Config constructor creates if absent.
+            MyConfig = new Config(CWD + "/"+this.PluginName+".xml", CWD + "/Logs/");
             MyConfig.LoadOrSetDefaults();
             // Makes the first served request record its field names into ExploredFields.
             MyConfig.ExploringMode = true;
