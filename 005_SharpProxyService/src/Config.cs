@@ -49,11 +49,11 @@ namespace SharpProxyService
         public Config(string _CWD)
         {
             CWD = _CWD;
-            this.FileName = CWD + "\\updates.xml";
+            this.FileName = CWD + "/updates.xml";
         }
         public void Fill_Services()
         {
-            string[] Plugins = System.IO.Directory.GetFiles(CWD + "\\InnerServices", "*.dll");
+            string[] Plugins = System.IO.Directory.GetFiles(CWD + "/InnerServices", "*.dll");
             //Внутренние сервисы
             foreach (string Plugin in Plugins)
             {
@@ -87,13 +87,13 @@ namespace SharpProxyService
         public void Fill_Core()
         {
             DataRow R = DS_MY.Tables["CORE"].NewRow();
-            R["MAJOR"] = FileVersionInfo.GetVersionInfo(CWD + "\\sharpproxyservice.exe").FileMajorPart;
-            R["MINOR"] = FileVersionInfo.GetVersionInfo(CWD + "\\sharpproxyservice.exe").FileMinorPart;
+            R["MAJOR"] = FileVersionInfo.GetVersionInfo(CWD + "/SharpProxyService.exe").FileMajorPart;
+            R["MINOR"] = FileVersionInfo.GetVersionInfo(CWD + "/SharpProxyService.exe").FileMinorPart;
             DS_MY.Tables["CORE"].Rows.Add(R);
         }
         public void Fill_Plugins()
         {
-            string[] Plugins = System.IO.Directory.GetFiles(CWD + "\\plugins", "*.dll");
+            string[] Plugins = System.IO.Directory.GetFiles(CWD + "/Plugins", "*.dll");
             //Плагины
             foreach (string Plugin in Plugins)
             {
@@ -175,14 +175,11 @@ namespace SharpProxyService
         public void LoadSettingsOrSetDefaults()
         {
             FormDataSet();
-            Fill_Core();
-            Fill_Plugins();
-            Fill_Services();
             if (File.Exists(FileName))
             {
                 try
                 {
-                    DS.ReadXml(CWD + "\\updates.xml");
+                    DS.ReadXml(CWD + "/updates.xml");
                 }
                 catch
                 {
@@ -209,6 +206,10 @@ namespace SharpProxyService
                 }
                 
             }
+            // Filled last: both branches above may form the DataSets anew.
+            Fill_Core();
+            Fill_Plugins();
+            Fill_Services();
         }
         public void SaveSettings()
         {
@@ -227,32 +228,32 @@ namespace SharpProxyService
             {
                 WebClient DownWeb = new WebClient();
                 DownWeb.Proxy = WebRequest.DefaultWebProxy;
-                if (!Directory.Exists(UpdateService.MyConfig.CWD + "\\Update.tmp"))
+                if (!Directory.Exists(UpdateService.MyConfig.CWD + "/Update.tmp"))
                 {
-                    Directory.CreateDirectory(UpdateService.MyConfig.CWD + "\\Update.tmp");
+                    Directory.CreateDirectory(UpdateService.MyConfig.CWD + "/Update.tmp");
                 }
                 else
                 {
-                    Directory.Delete(UpdateService.MyConfig.CWD + "\\Update.tmp",true);
-                    Directory.CreateDirectory(UpdateService.MyConfig.CWD + "\\Update.tmp");
+                    Directory.Delete(UpdateService.MyConfig.CWD + "/Update.tmp",true);
+                    Directory.CreateDirectory(UpdateService.MyConfig.CWD + "/Update.tmp");
                 }
-                DownWeb.DownloadFile(UO.URL, UpdateService.MyConfig.CWD + "\\Update.tmp\\install.zip");
-                File.Copy(UpdateService.MyConfig.CWD + "\\7z.exe", UpdateService.MyConfig.CWD + "\\Update.tmp\\7z.exe");
+                DownWeb.DownloadFile(UO.URL, UpdateService.MyConfig.CWD + "/Update.tmp/install.zip");
+                File.Copy(UpdateService.MyConfig.CWD + "/7z.exe", UpdateService.MyConfig.CWD + "/Update.tmp/7z.exe");
                 Process Un7z = new Process();
-                Un7z.StartInfo.FileName = UpdateService.MyConfig.CWD + "\\Update.tmp\\7z.exe";
+                Un7z.StartInfo.FileName = UpdateService.MyConfig.CWD + "/Update.tmp/7z.exe";
                 Un7z.StartInfo.Arguments = "x install.zip";
-                Un7z.StartInfo.WorkingDirectory = UpdateService.MyConfig.CWD + "\\Update.tmp";
+                Un7z.StartInfo.WorkingDirectory = UpdateService.MyConfig.CWD + "/Update.tmp";
                 Un7z.Start();
                 while (!Un7z.HasExited)
                 {
                     Thread.Sleep(100);
                 }
-                string BATFile = UpdateService.MyConfig.CWD + "\\Update.tmp\\" + UO.INSTALL_COMMAND;
+                string BATFile = UpdateService.MyConfig.CWD + "/Update.tmp/" + UO.INSTALL_COMMAND;
                 string CONTENT = File.ReadAllText(BATFile);
-                File.WriteAllText(BATFile, "@echo off\r\nCLS\r\nSET PLUGINS="+UpdateService.MyConfig.CWD+"\\plugins\r\nSET SERVICES="+UpdateService.MyConfig.CWD+"\\InnerServices\r\nSET CORE="+UpdateService.MyConfig.CWD+"\r\n"+CONTENT);
+                File.WriteAllText(BATFile, "@echo off\r\nCLS\r\nSET PLUGINS="+UpdateService.MyConfig.CWD+"\\Plugins\r\nSET SERVICES="+UpdateService.MyConfig.CWD+"\\InnerServices\r\nSET CORE="+UpdateService.MyConfig.CWD+"\r\n"+CONTENT);
                 Process Exec = new Process();
                 Exec.StartInfo.FileName = BATFile;
-                Exec.StartInfo.WorkingDirectory = UpdateService.MyConfig.CWD + "\\Update.tmp";
+                Exec.StartInfo.WorkingDirectory = UpdateService.MyConfig.CWD + "/Update.tmp";
                 Exec.Start();
                 while (!Exec.HasExited)
                 {
@@ -274,7 +275,7 @@ namespace SharpProxyService
 
                 System.Net.WebClient NEWDownloader = new WebClient();
                 NEWDownloader.Proxy = System.Net.WebRequest.DefaultWebProxy;
-                NEWDownloader.DownloadFile(URL+"updates.xml", CWD + "\\updates.xml");
+                NEWDownloader.DownloadFile(URL+"updates.xml", CWD + "/updates.xml");
             }
             catch
             {

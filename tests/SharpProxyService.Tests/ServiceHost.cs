@@ -140,6 +140,7 @@ namespace SharpProxyService.Tests
     public class OriginServer : IDisposable
     {
         readonly TcpListener Listener = new TcpListener(IPAddress.Loopback, 0);
+        public readonly System.Collections.Generic.Dictionary<string, byte[]> Files = new System.Collections.Generic.Dictionary<string, byte[]>();
         public readonly System.Collections.Concurrent.ConcurrentQueue<string> Requests = new System.Collections.Concurrent.ConcurrentQueue<string>();
         public int Port => ((IPEndPoint)Listener.LocalEndpoint).Port;
         public string Url => "http://127.0.0.1:" + Port;
@@ -171,7 +172,10 @@ namespace SharpProxyService.Tests
                             }
                             Requests.Enqueue(Got);
                             string Body = End < 0 ? "" : Got.Substring(End);
-                            S.Send(Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\nContent-Type: " + ContentType + "\r\n\r\n" + (Body.Length > 0 ? Body : "origin says hello")));
+                            if (Files.TryGetValue(Got.Split(' ')[1], out byte[] File))
+                                S.Send(Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\n\r\n").Concat(File).ToArray());
+                            else
+                                S.Send(Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\nContent-Type: " + ContentType + "\r\n\r\n" + (Body.Length > 0 ? Body : "origin says hello")));
                         }
                     }
                 }

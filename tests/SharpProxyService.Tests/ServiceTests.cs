@@ -20,6 +20,7 @@ namespace SharpProxyService.Tests
                 Assert.Contains("Binded configurator on port " + Host.ConfigPort, Host.PluginsLog);
                 Assert.Contains("Loaded with index 2:\r\nAD Killer Basic\r\n", Host.PluginsLog);
                 Assert.Contains("Loaded with index 6:\r\nLog writer basic\r\n", Host.PluginsLog);
+                Assert.Contains("Found service: Update Service in " + Host.Dir + "/InnerServices/UpdateService.dll", Host.PluginsLog);
                 Assert.True(File.Exists(Host.Dir + "/black_url_list.txt") && File.Exists(Host.Dir + "/white_url_list.txt"));
             }
         }
