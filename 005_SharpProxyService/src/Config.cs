@@ -222,7 +222,7 @@ namespace SharpProxyService
             }
         }
 
-        public bool UPDATE(UpdateObject UO)
+        public bool UPDATE(UpdateObject UO, RemoteConfigurationObject Reply)
         {
             try
             {
@@ -263,7 +263,7 @@ namespace SharpProxyService
             }
             catch (Exception e)
             {
-                UpdateService.Configurator.ServerConfigurationObject.SendCommand("CORE","MBOX","Error while installing :" + UO.NAME + "\r\n"+e.ToString());
+                Reply.SendCommand("CORE","MBOX","Error while installing :" + UO.NAME + "\r\n"+e.ToString());
                 return false;
             }
             

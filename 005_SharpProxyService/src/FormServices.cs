@@ -49,6 +49,7 @@ namespace SharpProxyService
         private void SaveButton_Click(object sender, EventArgs e)
         {
             UpdatesGrid.EndEdit();
+            BindingContext[UpdatesGrid.DataSource, UpdatesGrid.DataMember].EndCurrentEdit();
             Send("RECV DS", UpdateService.MyConfig.DS);
         }
     }

@@ -65,7 +65,7 @@ namespace SharpProxyService
 				{
 					Config.UpdateObject TheUpdateObject = new Config.UpdateObject();
 					TheUpdateObject.FromHashTable((System.Collections.Hashtable)Argument);
-					if (MyConfig.UPDATE(TheUpdateObject))
+					if (MyConfig.UPDATE(TheUpdateObject, Reply))
 					{
 						Reply.SendCommand("CORE", "MBOX", "Installed " + TheUpdateObject.NAME);
 					}

@@ -55,8 +55,9 @@ namespace SharpProxyService.Tests
                 DataRow Offered = ((DataSet)ToolSide.WaitFor("Update Service", "RECV DS")).Tables["PLUGINS"].Rows[0];
                 Hashtable Chosen = new Hashtable { ["URL"] = Offered["URL"], ["NAME"] = Offered["NAME"], ["INSTALL_COMMAND"] = Offered["INSTALL COMMAND"] };
                 // The install batch file, prefixed with the service's folders, needs Windows' command
-                // interpreter; here starting it fails, and that failure comes back to the caller.
-                Assert.ThrowsAny<Exception>(() => Service.SendCommand("Update Service", "UPDATE DR", Chosen));
+                // interpreter; here starting it fails, and the tool is told so.
+                Service.SendCommand("Update Service", "UPDATE DR", Chosen);
+                Assert.StartsWith("Error while installing :Sample\r\nSystem.ComponentModel.Win32Exception", (string)ToolSide.WaitFor("CORE", "MBOX"));
                 Assert.Equal("new plug-in", File.ReadAllText(Host.Dir + "/Update.tmp/readme.txt"));
                 Assert.Equal("@echo off\r\nCLS\r\nSET PLUGINS=" + Host.Dir + "\\Plugins\r\nSET SERVICES=" + Host.Dir + "\\InnerServices\r\nSET CORE=" + Host.Dir + "\r\ncopy readme.txt %PLUGINS%\r\n",
                     File.ReadAllText(Host.Dir + "/Update.tmp/install.bat"));
