@@ -68,7 +68,7 @@ namespace SharpProxyService.Tests
                 }
                 finally
                 {
-                    ServiceHost.Run("pkill", "-f \"^mono " + Host.Dir + "\"");
+                    Process.Start("pkill", "-f \"^mono " + Host.Dir + "\"").WaitForExit();
                     Tool.WaitForExit();
                 }
             }
