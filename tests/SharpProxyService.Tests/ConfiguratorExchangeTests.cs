@@ -14,9 +14,8 @@ namespace SharpProxyService.Tests
         [Fact]
         public void ConnectGetsSettingsAndFilesThenApplyAndShowConnectionsWork()
         {
-            string Shaper = Path.Combine(Path.GetDirectoryName(ServiceHost.OutDir), "tests", "TrafficShaper", "bin", "Debug", "TrafficShaper.dll");
             using (OriginServer Origin = new OriginServer("text/slow"))
-            using (ServiceHost Host = new ServiceHost(Dir => File.Copy(Shaper, Dir + "/Plugins/TrafficShaper.dll")))
+            using (ServiceHost Host = new ServiceHost(Dir => File.Copy(ServiceHost.TrafficShaper, Dir + "/Plugins/TrafficShaper.dll")))
             {
                 RemoteConfigurationObject Service = ToolSide.Connect(Host);
                 DataSet Settings = (DataSet)ToolSide.WaitFor("CORE", "RECV CONFIG");

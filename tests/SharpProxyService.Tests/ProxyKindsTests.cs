@@ -64,9 +64,8 @@ namespace SharpProxyService.Tests
         [Fact]
         public void SpeedLimitSetByAPluginHoldsTheAnswerToIt()
         {
-            string Shaper = Path.Combine(Path.GetDirectoryName(ServiceHost.OutDir), "tests", "TrafficShaper", "bin", "Debug", "TrafficShaper.dll");
             using (OriginServer Origin = new OriginServer())
-            using (ServiceHost Host = new ServiceHost(Dir => File.Copy(Shaper, Path.Combine(Dir, "Plugins", "TrafficShaper.dll"))))
+            using (ServiceHost Host = new ServiceHost(Dir => File.Copy(ServiceHost.TrafficShaper, Path.Combine(Dir, "Plugins", "TrafficShaper.dll"))))
             {
                 string Body = new string('s', 40000);
                 Stopwatch SW = Stopwatch.StartNew();

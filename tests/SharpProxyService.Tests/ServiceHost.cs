@@ -31,6 +31,11 @@ namespace SharpProxyService.Tests
         }
 
         /// <summary>
+        /// The test plug-in that caps every request's speed.
+        /// </summary>
+        public static string TrafficShaper => Path.Combine(Path.GetDirectoryName(OutDir), "tests", "TrafficShaper", "bin", "Debug", "TrafficShaper.dll");
+
+        /// <summary>
         /// Copies out/ and writes proxysettings.xml; Prepare may add files before the start.
         /// </summary>
         public ServiceHost(Action<string> Prepare = null)
