@@ -51,12 +51,7 @@ namespace SharpProxyService.Tests
         [Fact]
         public void ExampleToolConnectsAndReceivesThePluginsAndServices()
         {
-            using (ServiceHost Host = new ServiceHost(Dir =>
-            {
-                foreach (string D in new[] { "/Configurator/Plugins", "/Configurator/InnerServices" })
-                    if (Directory.Exists(Dir + D))
-                        Directory.Delete(Dir + D, true);
-            }))
+            using (ServiceHost Host = new ServiceHost())
             using (Process Tool = Process.Start(new ProcessStartInfo("xvfb-run", "-a mono " + Host.Dir + "/Configurator/SharpProxyConfigurator.exe 127.0.0.1 " + Host.ConfigPort) { UseShellExecute = false }))
             {
                 try

@@ -42,12 +42,15 @@ namespace SharpProxyService.Tests
         {
             foreach (string F in Directory.GetFiles(OutDir, "*", SearchOption.AllDirectories))
             {
-                string To = Dir + F.Substring(OutDir.Length);
+                // The build's own files only, not what a service or tool run from out/ wrote there.
+                string Name = F.Substring(OutDir.Length);
+                if (!System.Text.RegularExpressions.Regex.IsMatch(Name, @"^/(Plugins/|InnerServices/|Configurator/)?[^/]+\.(dll|exe|config)$") || Name == "/7z.exe")
+                    continue;
+                string To = Dir + Name;
                 Directory.CreateDirectory(Path.GetDirectoryName(To));
                 File.Copy(F, To);
             }
             File.WriteAllText(Path.Combine(Dir, "proxysettings.xml"), "<CONFIG><SETTINGS><IP>127.0.0.1</IP><PORT>" + Port + "</PORT><CONFIGPORT>" + ConfigPort + "</CONFIGPORT><ALLOWCONFIGFROMIP>127.0.0.1</ALLOWCONFIGFROMIP></SETTINGS></CONFIG>");
-            Directory.CreateDirectory(Dir + "/Plugins");
             Prepare?.Invoke(Dir);
             Run("mono-service", "-l:" + Dir + "/lock " + Dir + "/SharpProxyService.exe");
             WaitFor(() => File.Exists(Dir + "/lock") && PluginsLog.Contains("Binded proxy to") && PluginsLog.Contains("configurator on port"));
