@@ -239,12 +239,11 @@ namespace SharpProxyService
                         return Line;
                     }
                 }
-                byte[] Control = new byte[1024];
-                int Count = ServerSocket.Receive(Control);
+                int Count = ServerSocket.Receive(Buffer);
                 if (Count == 0)
                     throw new IOException("the FTP server closed the connection");
-                PS._Recieving_From_FTP_Server(Control, Count, CurrentRequest);
-                FtpPending += Encoding.ASCII.GetString(Control, 0, Count);
+                PS._Recieving_From_FTP_Server(Buffer, Count, CurrentRequest);
+                FtpPending += Encoding.ASCII.GetString(Buffer, 0, Count);
             }
         }
 
