@@ -15,6 +15,7 @@ namespace SharpProxyService
         private Thread ServerStartThread;
         private Thread DropDisposedThread;
         private Thread LogWriterThread;
+        private ManualResetEvent NotPaused = new ManualResetEvent(true);
         
         private System.Runtime.Remoting.Channels.Tcp.TcpChannel Chanel;
 
@@ -108,19 +109,21 @@ namespace SharpProxyService
             try
             {
                 System.Runtime.Remoting.Channels.BinaryServerFormatterSinkProvider ServerProvider = new System.Runtime.Remoting.Channels.BinaryServerFormatterSinkProvider();
-                ServerProvider.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
+                ServerProvider.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Low;
+                ConfigCallerSinkProvider CallerProvider = new ConfigCallerSinkProvider();
+                CallerProvider.Next = ServerProvider;
 
                 System.Runtime.Remoting.Channels.BinaryClientFormatterSinkProvider ClientProvider = new System.Runtime.Remoting.Channels.BinaryClientFormatterSinkProvider();
 
                 System.Collections.IDictionary props = new System.Collections.Hashtable();
                 props["port"] = MyConfig.ConfigPort;
-                Chanel = new System.Runtime.Remoting.Channels.Tcp.TcpChannel(props, ClientProvider, ServerProvider);
+                Chanel = new System.Runtime.Remoting.Channels.Tcp.TcpChannel(props, ClientProvider, CallerProvider);
 
                 System.Runtime.Remoting.Channels.ChannelServices.RegisterChannel(Chanel);
 
-                System.Runtime.Remoting.RemotingConfiguration.RegisterWellKnownServiceType(typeof(RemoteConfigurationObject), "RemoteConfigurationObject", System.Runtime.Remoting.WellKnownObjectMode.Singleton);
-
-                RCO_S = (RemoteConfigurationObject)Activator.GetObject(typeof(RemoteConfigurationObject), "tcp://127.0.0.1:" + MyConfig.ConfigPort.ToString() + "/RemoteConfigurationObject");
+                // Subscribed here, not through the channel, which takes no delegates at the Low level.
+                RCO_S = new RemoteConfigurationObject();
+                System.Runtime.Remoting.RemotingServices.Marshal(RCO_S, "RemoteConfigurationObject");
 
                 RCO_S.NewCommandEvent += new RemoteConfigurationObject.NewCommandEventHandler(RCO_S_NewCommandEvent);
             }
@@ -167,9 +170,18 @@ namespace SharpProxyService
                                 accepted = true;
                             }
 
+                            // The tool is called back only at the address the command came from.
+                            if (!IPPort[0].Equals(ConfigCallerSink.CallerIP))
+                            {
+                                accepted = false;
+                            }
+
                             if (accepted)
                             {
-                                PLUGINS_LOG.Enqueue("ACCEPED CONFIG CONNECTION FROM " + e.Argument.ToString() + "\r\n");
+                                lock (PLUGINS_LOG)
+                                {
+                                    PLUGINS_LOG.Enqueue("ACCEPED CONFIG CONNECTION FROM " + e.Argument.ToString() + "\r\n");
+                                }
                                 RCO_C = (RemoteConfigurationObject)Activator.GetObject(typeof(RemoteConfigurationObject), "tcp://" + e.Argument.ToString() + "/RemoteConfigurationObject");
                                 RCO_C.SendCommand("CORE", "RECV CONFIG", MyConfig.DS);
 
@@ -194,14 +206,21 @@ namespace SharpProxyService
                                 }
                             }
                         }
-                        catch
+                        catch (Exception ex)
                         {
+                            lock (ERRORS_LOG)
+                            {
+                                ERRORS_LOG.Enqueue("Config connection " + e.Argument + " failed: " + ex.Message + "\r\n");
+                            }
                         }
                         break;
                     case "TELL CONFIG":
                         RCO_C.SendCommand("CORE", "RECV CONFIG", MyConfig.DS);
                         break;
                     case "APPLY CONFIG":
+                        // Only after a CONNECT was accepted.
+                        if (RCO_C == null)
+                            break;
                         MyConfig.DS = (DataSet)e.Argument;
                         MyConfig.Save();
                         break;
@@ -284,7 +303,7 @@ namespace SharpProxyService
                     System.Reflection.Assembly asl=System.Reflection.Assembly.LoadFile(f);
                     foreach (Type t in asl.GetTypes())
                     {
-                        if (t.BaseType.ToString().Equals("SharpProxyService.SharpProxyPlugin"))
+                        if (t.BaseType != null && t.BaseType.ToString().Equals("SharpProxyService.SharpProxyPlugin"))
                         {
                             try
                             {
@@ -360,7 +379,7 @@ namespace SharpProxyService
                     System.Reflection.Assembly asl = System.Reflection.Assembly.LoadFile(f);
                     foreach (Type t in asl.GetTypes())
                     {
-                        if (t.BaseType.ToString().Equals("SharpProxyService.SharpProxyInnerService"))
+                        if (t.BaseType != null && t.BaseType.ToString().Equals("SharpProxyService.SharpProxyInnerService"))
                         {
                             try
                             {
@@ -504,10 +523,8 @@ namespace SharpProxyService
         {
             // be sure to tell system that we are pausing
             base.OnPause();
-            // inform thread to pause itself
-            ServerStartThread.Suspend();
-            DropDisposedThread.Suspend();
-            LogWriterThread.Suspend();
+            // inform thread to pause itself, where it holds no lock
+            NotPaused.Reset();
         }
 
         protected override void OnContinue()
@@ -515,9 +532,7 @@ namespace SharpProxyService
             // be sure to tell system that we are resuming
             base.OnContinue();
             // inform thread to continue processing
-            ServerStartThread.Resume();
-            DropDisposedThread.Resume();
-            LogWriterThread.Resume();
+            NotPaused.Set();
         }
 
         protected override void OnShutdown()
@@ -563,6 +578,7 @@ namespace SharpProxyService
                 while (true)
                 {
                     Thread.Sleep(100);
+                    NotPaused.WaitOne();
                     if (Year != DateTime.Now.Year || Mon != DateTime.Now.Month)
                     {
                         Year = DateTime.Now.Year;
@@ -634,6 +650,7 @@ namespace SharpProxyService
             {
                 while(true)
                 {
+                    NotPaused.WaitOne();
                     lock (Clients)
                     {
                         foreach (RequestServer c in Clients)
@@ -710,6 +727,7 @@ namespace SharpProxyService
                     {
                         //wait for connection
                         bcs = Proxy.Accept();
+                        NotPaused.WaitOne();
                         PS._Client_Connected(bcs);
 
                         if (bcs.Connected == false)

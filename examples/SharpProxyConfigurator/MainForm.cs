@@ -37,7 +37,7 @@ namespace SharpProxyService
             InitializeComponent();
 
             BinaryServerFormatterSinkProvider ServerProvider = new BinaryServerFormatterSinkProvider();
-            ServerProvider.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
+            ServerProvider.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Low;
             IDictionary Props = new Hashtable();
             Props["port"] = OwnPort;
             Channel = new TcpChannel(Props, new BinaryClientFormatterSinkProvider(), ServerProvider);

@@ -80,6 +80,22 @@ namespace SharpProxyService.Tests
         }
 
         [Fact]
+        public void ConnectClaimingAnotherAllowedAddressIsRefusedAndApplyNeedsAnAcceptedConnect()
+        {
+            using (ServiceHost Host = new ServiceHost(Dir => File.WriteAllText(Dir + "/proxysettings.xml", File.ReadAllText(Dir + "/proxysettings.xml").Replace("127.0.0.1</ALLOW", "127.0.0.2</ALLOW"))))
+            {
+                // 127.0.0.2 is allowed, but the command comes from 127.0.0.1.
+                RemoteConfigurationObject Service = ToolSide.Connect(Host, "127.0.0.2");
+                Assert.False(ToolSide.Any());
+                DataSet Settings = new DataSet();
+                Settings.ReadXml(Host.Dir + "/proxysettings.xml");
+                Settings.Tables["SETTINGS"].Rows[0]["PORT"] = 1234;
+                Service.SendCommand("CORE", "APPLY CONFIG", Settings);
+                Assert.DoesNotContain("<PORT>1234</PORT>", File.ReadAllText(Host.Dir + "/proxysettings.xml"));
+            }
+        }
+
+        [Fact]
         public void PluginAndServiceSettingsAreToldAndSavedOnTheService()
         {
             using (OriginServer Origin = new OriginServer())

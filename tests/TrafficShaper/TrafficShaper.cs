@@ -4,6 +4,11 @@ using System.Collections.Generic;
 namespace SharpProxyService
 {
     /// <summary>
+    /// An interface ahead of the plug-in: the loaders pass over types that have no base type.
+    /// </summary>
+    public interface ISpeedCap { }
+
+    /// <summary>
     /// Test plug-in: caps every request at 20000 bytes a second in Request_Builded.
     /// </summary>
     public class TrafficShaper : SharpProxyPlugin
