@@ -62,7 +62,7 @@ namespace SharpProxyService
                     Assembly Asm = Assembly.LoadFile(Plugin);
                     foreach (Type T in Asm.GetTypes())
                     {
-                        if (T.BaseType.ToString().Equals("SharpProxyService.SharpProxyInnerService"))
+                        if (T.BaseType != null && T.BaseType.ToString().Equals("SharpProxyService.SharpProxyInnerService"))
                         {
                             try
                             {
@@ -102,7 +102,7 @@ namespace SharpProxyService
                     Assembly Asm = Assembly.LoadFile(Plugin);
                     foreach (Type T in Asm.GetTypes())
                     {
-                        if (T.BaseType.ToString().Equals("SharpProxyService.SharpProxyPlugin"))
+                        if (T.BaseType != null && T.BaseType.ToString().Equals("SharpProxyService.SharpProxyPlugin"))
                         {
                             try
                             {
@@ -211,7 +211,7 @@ namespace SharpProxyService
             Fill_Plugins();
             Fill_Services();
         }
-        public void SaveSettings()
+        public bool SaveSettings()
         {
             try
             {
@@ -219,7 +219,9 @@ namespace SharpProxyService
             }
             catch
             {
+                return false;
             }
+            return true;
         }
 
         public bool UPDATE(UpdateObject UO, RemoteConfigurationObject Reply)
@@ -248,7 +250,11 @@ namespace SharpProxyService
                 {
                     Thread.Sleep(100);
                 }
-                string BATFile = UpdateService.MyConfig.CWD + "/Update.tmp/" + UO.INSTALL_COMMAND;
+                Un7z.Close();
+                // The install command names a file that the update brought into Update.tmp.
+                string BATFile = Path.GetFullPath(UpdateService.MyConfig.CWD + "/Update.tmp/" + UO.INSTALL_COMMAND);
+                if (!BATFile.StartsWith(Path.GetFullPath(UpdateService.MyConfig.CWD + "/Update.tmp") + Path.DirectorySeparatorChar))
+                    throw new IOException(UO.INSTALL_COMMAND + " is not in Update.tmp");
                 string CONTENT = File.ReadAllText(BATFile);
                 File.WriteAllText(BATFile, "@echo off\r\nCLS\r\nSET PLUGINS="+UpdateService.MyConfig.CWD+"\\Plugins\r\nSET SERVICES="+UpdateService.MyConfig.CWD+"\\InnerServices\r\nSET CORE="+UpdateService.MyConfig.CWD+"\r\n"+CONTENT);
                 Process Exec = new Process();
@@ -259,6 +265,7 @@ namespace SharpProxyService
                 {
                     Thread.Sleep(100);
                 }
+                Exec.Close();
                 return true;
             }
             catch (Exception e)
@@ -295,8 +302,7 @@ namespace SharpProxyService
                 D["URL"] = URL + (string)D["URL"];
             }
             
-            SaveSettings();
-            return true;
+            return SaveSettings();
         }
 
     }
