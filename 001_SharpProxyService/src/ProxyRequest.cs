@@ -132,9 +132,10 @@ namespace SharpProxyService
                         break;
 
                     string[] LineReq = Lines[Cnt].Split(SpaceTrim, 2);
-                    // Hashtable.Add throws on a repeated header name, and a line with no space
-                    // throws on LineReq[1]; either is rethrown by the catch below.
-                    HeadersFields.Add(LineReq[0].ToUpper(), LineReq[1]);
+                    // A repeated header name gets its values joined by ", "; a line with no space
+                    // throws on LineReq[1], which the catch below rethrows.
+                    string Key = LineReq[0].ToUpper();
+                    HeadersFields[Key] = HeadersFields.ContainsKey(Key) ? HeadersFields[Key] + ", " + LineReq[1] : LineReq[1];
                 }
 
                 char[] SlashSeparate = new char[1];
@@ -187,7 +188,8 @@ namespace SharpProxyService
                 // host:443) the whole text before "?" is host or host:port.
                 if (protocolPos > 0)
                 {
-                    HostPort = HostPort.Substring(protocolPos + 3);
+                    // Only the text up to the path is host or host:port.
+                    HostPort = HostPort.Substring(protocolPos + 3).Split(new char[] { Convert.ToChar("/") })[0];
                     if (HostPort.IndexOf(":") > 0)
                     {
                         Host = HostPort.Split(new char[] { (char)(Convert.ToChar(":")) })[0];
@@ -297,7 +299,7 @@ namespace SharpProxyService
                 {
                     StringBuilder Temp;
                     if (IsUsingParentProxy)
-                        Temp = new StringBuilder(_Method + " " + Proto + "://" + Host + _FileName + " " + _Protocol + "\r\n");
+                        Temp = new StringBuilder(_Method + " " + Proto + "://" + Host + ":" + Port + _FileName + " " + _Protocol + "\r\n");
                     else
                         Temp = new StringBuilder(_Method + " " + _FileName + " " + _Protocol + "\r\n");
 
@@ -313,8 +315,9 @@ namespace SharpProxyService
                     HeadersLength = Temp.ToString().Length;
                     this._WholeLength = HeadersLength;
 
-                    if (HeadersFields.ContainsKey("CONTENT-LENGTH:"))
-                        this._WholeLength += System.Convert.ToInt64(HeadersFields["CONTENT-LENGTH:"]);
+                    long L = 0;
+                    if (HeadersFields.ContainsKey("CONTENT-LENGTH:") && long.TryParse(HeadersFields["CONTENT-LENGTH:"].ToString(), out L))
+                        this._WholeLength += L;
 
                     // ASCII encoding turns any non-ASCII header character into "?".
                     return Encode.GetBytes(Temp.ToString());

@@ -35,6 +35,7 @@ namespace SharpProxyService.Tests
         [InlineData("CONNECT secure.test:8443 HTTP/1.1\r\n\r\n", "secure.test", 8443, "", "http")]
         [InlineData("CONNECT secure.test HTTP/1.1\r\n\r\n", "secure.test", 443, "", "http")]
         [InlineData("GET http://example.test:port/ HTTP/1.1\r\n\r\n", "example.test", 80, "/", "http")]
+        [InlineData("GET http://example.test/a:b HTTP/1.1\r\n\r\n", "example.test", 80, "/a:b", "http")]
         public void RequestLineGivesHostPortPathAndScheme(string Head, string Host, int Port, string FileName, string Proto)
         {
             ProxyRequest PR = Parse(Head);
@@ -58,6 +59,11 @@ namespace SharpProxyService.Tests
             Assert.Equal(Sent.Length, PR.HeadersLength);
             Assert.Equal(Sent.Length + 5, PR.WholeLength);
             Assert.Null(PR.CommandsNeedToSentToFTP);
+
+            // Through a parent proxy the request line keeps the absolute URL with its port.
+            PR = Parse("GET http://example.test:8080/a HTTP/1.1\r\n\r\n");
+            PR.IsUsingParentProxy = true;
+            Assert.StartsWith("GET http://example.test:8080/a HTTP/1.1\r\n", Encoding.ASCII.GetString(PR.Headers));
         }
 
         [Fact]
@@ -69,7 +75,6 @@ namespace SharpProxyService.Tests
 
         [Theory]
         [InlineData("GET /only-two-parts\r\n\r\n")]
-        [InlineData("GET http://example.test/ HTTP/1.1\r\nHost: a\r\nHOST: b\r\n\r\n")]
         [InlineData("GET http://example.test/ HTTP/1.1\r\nNoSpaceHeader\r\n\r\n")]
         public void MalformedHeadIsRejected(string Head)
         {
