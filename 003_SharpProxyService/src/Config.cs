@@ -31,6 +31,10 @@ namespace SharpProxyService
         public List<string> WriteToLogVars = new List<string>();
 
         private FileStream FS;
+        /// <summary>
+        /// Taken to open and to write the log file, since requests end on threads of their own.
+        /// </summary>
+        private object LogLock = new object();
 
         /// <summary>
         /// ASCII output turns any non-ASCII character in a field into '?'.
@@ -207,7 +211,8 @@ namespace SharpProxyService
 
         public void WriteToLog(ProxyRequest PR)
         {
-            OpenLog();
+            lock (LogLock)
+                OpenLog();
 
             StringBuilder SB = new StringBuilder();
 
@@ -235,8 +240,11 @@ namespace SharpProxyService
 
             try
             {
-                FS.Write(Buffer, 0, Buffer.Length);
-                FS.Flush();
+                lock (LogLock)
+                {
+                    FS.Write(Buffer, 0, Buffer.Length);
+                    FS.Flush();
+                }
             }
             catch
             { }

@@ -50,7 +50,10 @@ namespace SharpProxyService
                 // Replies with the field DataSet and the list of field names seen so far, so the
                 // configurator can offer them for selection.
                 Reply.SendCommand(this.PluginName,"RECV CONFIG",MyConfig.DS);
-                Reply.SendCommand(this.PluginName, "RECV ExploredFields", MyConfig.ExploredFields.ToArray());
+                string[] Explored;
+                lock (MyConfig.ExploredFields)
+                    Explored = MyConfig.ExploredFields.ToArray();
+                Reply.SendCommand(this.PluginName, "RECV ExploredFields", Explored);
                 return;
             case "RECV CONFIG":
 

@@ -2,6 +2,7 @@ extern alias LogW;
 using System;
 using System.Collections;
 using System.IO;
+using System.Linq;
 using System.Runtime.Serialization;
 using Xunit;
 using LogConfig = LogW::SharpProxyService.Config;
@@ -49,8 +50,10 @@ namespace SharpProxyService.Tests
             ProxyRequest PR = (ProxyRequest)FormatterServices.GetUninitializedObject(typeof(ProxyRequest));
             PR.ExtraLogData = new Hashtable { { "A", "1" }, { "B", "2" } };
             Again.WriteToLog(PR);
+            // Requests that end at once each get a whole line.
+            System.Threading.Tasks.Parallel.For(0, 2000, I => Again.WriteToLog(PR));
             Again.Dispose();
-            Assert.Equal("2\t\t1\t\r\n", File.ReadAllText(MonthLog(Dir)));
+            Assert.Equal(string.Concat(Enumerable.Repeat("2\t\t1\t\r\n", 2001)), File.ReadAllText(MonthLog(Dir)));
             Directory.Delete(Dir, true);
         }
     }
