@@ -91,7 +91,7 @@ namespace SharpProxyService {
             SS.Request_Builded += new ProxyService.RequestEventHandler(SS_Request_Builded);
 
             // Built once when the plugin is attached and sent unchanged for every blocked request.
-            AD = new ASCIIEncoding().GetBytes("HTTP 200 OK\r\n\r\n<html><body><p><font color=\"#C0C0C0\">[AD]</font></p></body></head>");
+            AD = new ASCIIEncoding().GetBytes("HTTP/1.0 200 OK\r\n\r\n<html><body><p><font color=\"#C0C0C0\">[AD]</font></p></body></html>");
 
 
         }
@@ -143,12 +143,10 @@ namespace SharpProxyService {
                 catch { }
             }
 
-            // The handler is detached after MyConfig is set to null, so a request arriving in
-            // between may reach SS_Request_Builded with no config.
-            MyConfig = null;
             // Removing a newly created delegate works because delegate equality compares the
-            // target and the method.
+            // target and the method. It is detached first, so no new request meets a null config.
             SS.Request_Builded -= new ProxyService.RequestEventHandler(SS_Request_Builded);
+            MyConfig = null;
 
         }
 

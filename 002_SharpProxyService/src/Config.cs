@@ -185,7 +185,8 @@ namespace SharpProxyService
             bool LookForPattern;
             int nextstringpos;
 
-            // BLACKURL is read here without the lock that the BlackList setter takes.
+            // Read under the lock that the BlackList setter takes.
+            lock (BLACKURL)
             foreach (string[] Line in BLACKURL)
             {
                 z = Line.GetUpperBound(0);
@@ -209,7 +210,7 @@ namespace SharpProxyService
                         if (!(LookForPattern))
                         {
                             nextstringpos = Working.IndexOf(Line[pos]);
-                            if (nextstringpos > 0)
+                            if (nextstringpos >= 0)
                             {
                                 Working = Working.Substring(nextstringpos + Line[pos].Length);
                             }
@@ -280,6 +281,7 @@ namespace SharpProxyService
             bool LookForPattern;
             int nextstringpos;
 
+            lock (WHITEURL)
             foreach (string[] Line in WHITEURL)
             {
                 z = Line.GetUpperBound(0);
@@ -301,7 +303,7 @@ namespace SharpProxyService
                         if (!(LookForPattern))
                         {
                             nextstringpos = Working.IndexOf(Line[pos]);
-                            if (nextstringpos > 0)
+                            if (nextstringpos >= 0)
                             {
                                 Working = Working.Substring(nextstringpos + Line[pos].Length);
                             }

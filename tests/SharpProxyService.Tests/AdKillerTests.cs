@@ -17,7 +17,7 @@ namespace SharpProxyService.Tests
                 File.WriteAllText(Dir + "/white_url_list.txt", "*/ads/allowed*\r\n");
             }))
             {
-                Assert.EndsWith("[AD]</font></p></body></head>", Host.Request("GET " + Origin.Url + "/ads/x HTTP/1.1\r\n\r\n"));
+                Assert.EndsWith("[AD]</font></p></body></html>", Host.Request("GET " + Origin.Url + "/ads/x HTTP/1.1\r\n\r\n"));
                 Assert.True(Origin.Requests.IsEmpty);
                 Assert.EndsWith("origin says hello", Host.Request("GET " + Origin.Url + "/ads/allowed HTTP/1.1\r\n\r\n"));
                 Assert.EndsWith("origin says hello", Host.Request("GET " + Origin.Url + "/news HTTP/1.1\r\n\r\n"));
