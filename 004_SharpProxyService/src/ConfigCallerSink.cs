@@ -58,13 +58,7 @@ namespace SharpProxyService
         {
             string IP = RequestHeaders[CommonTransportKeys.IPAddress].ToString();
             if (!IP.Equals(SharpProxyService.MyConfig.AllowConfigFromIP.ToString()) && !IP.Equals("127.0.0.1"))
-            {
-                lock (SharpProxyService.PLUGINS_LOG)
-                {
-                    SharpProxyService.PLUGINS_LOG.Enqueue("DROPED CONFIG CONNECTION FROM " + IP + "\r\n");
-                }
                 throw new RemotingException("Settings are not taken from " + IP);
-            }
             CallerIP = IP;
             return Next.ProcessMessage(SinkStack, RequestMsg, RequestHeaders, RequestStream, out ResponseMsg, out ResponseHeaders, out ResponseStream);
         }
