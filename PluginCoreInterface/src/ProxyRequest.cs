@@ -110,17 +110,17 @@ namespace SharpProxyService
                 URL = Method_URL_Protocol[1];
                 Protocol = Method_URL_Protocol[2];
 
-                char[] SemicolonTrim = new char[] { Convert.ToChar(":") };
+                char[] ColonSeparate = new char[] { Convert.ToChar(":") };
                 // CONNECT requests carry host:port rather than a scheme, so their protocol is
                 // forced to http instead of taken from the text before the first colon.
                 if (Method.ToUpper().Equals("CONNECT"))
                     Proto = "http";
                 else
-                    Proto = URL.Split(SemicolonTrim, 2)[0];
+                    Proto = URL.Split(ColonSeparate, 2)[0];
 
 
-                char[] SpaceTrim = new char[1];
-                SpaceTrim[0] = Convert.ToChar(" ");
+                char[] SpaceSeparate = new char[1];
+                SpaceSeparate[0] = Convert.ToChar(" ");
 
                 //Заполняем хедеры
                 int Cnt;
@@ -131,7 +131,7 @@ namespace SharpProxyService
                     if (Lines[Cnt].Length == 0)
                         break;
 
-                    string[] LineReq = Lines[Cnt].Split(SpaceTrim, 2);
+                    string[] LineReq = Lines[Cnt].Split(SpaceSeparate, 2);
                     // A repeated header name gets its values joined by ", "; a line with no space
                     // throws on LineReq[1], which the catch below rethrows.
                     string Key = LineReq[0].ToUpper();
@@ -212,10 +212,10 @@ namespace SharpProxyService
                 {
                     if (HostPort.IndexOf(":") > 0)
                     {
-                        string[] HostPasrse = HostPort.Split(new char[] { (char)(Convert.ToChar(":")) });
-                        Host = HostPasrse[0];
+                        string[] HostParse = HostPort.Split(new char[] { (char)(Convert.ToChar(":")) });
+                        Host = HostParse[0];
                         int _Port_ = 80;
-                        if (int.TryParse(HostPasrse[1], out _Port_) == true)
+                        if (int.TryParse(HostParse[1], out _Port_) == true)
                             Port = _Port_;
                     }
                     else

@@ -17,12 +17,12 @@ namespace SharpProxyService
         private Thread LogWriterThread;
         private ManualResetEvent NotPaused = new ManualResetEvent(true);
         
-        private System.Runtime.Remoting.Channels.Tcp.TcpChannel Chanel;
+        private System.Runtime.Remoting.Channels.Tcp.TcpChannel Channel;
 
         public static Queue<string> PLUGINS_LOG = new Queue<string>();
         public static Queue<string> ERRORS_LOG = new Queue<string>();
         public static List<SharpProxyPlugin> Plugins = new List<SharpProxyPlugin>();
-        public static List<SharpProxyInnerService> InnserServices = new List<SharpProxyInnerService>();
+        public static List<SharpProxyInnerService> InnerServices = new List<SharpProxyInnerService>();
 
         private Socket Proxy;
         public static Proxy PS = new Proxy();
@@ -117,9 +117,9 @@ namespace SharpProxyService
 
                 System.Collections.IDictionary props = new System.Collections.Hashtable();
                 props["port"] = MyConfig.ConfigPort;
-                Chanel = new System.Runtime.Remoting.Channels.Tcp.TcpChannel(props, ClientProvider, CallerProvider);
+                Channel = new System.Runtime.Remoting.Channels.Tcp.TcpChannel(props, ClientProvider, CallerProvider);
 
-                System.Runtime.Remoting.Channels.ChannelServices.RegisterChannel(Chanel);
+                System.Runtime.Remoting.Channels.ChannelServices.RegisterChannel(Channel);
 
                 // Subscribed here, not through the channel, which takes no delegates at the Low level.
                 RCO_S = new RemoteConfigurationObject();
@@ -278,9 +278,9 @@ namespace SharpProxyService
                     }
                 }
 
-                lock (InnserServices)
+                lock (InnerServices)
                 {
-                    foreach (SharpProxyInnerService service in InnserServices)
+                    foreach (SharpProxyInnerService service in InnerServices)
                     {
                         if (service.ServiceName.Equals(e.Reciever))
                         {
@@ -384,9 +384,9 @@ namespace SharpProxyService
                             try
                             {
                                 SharpProxyInnerService spp = (SharpProxyInnerService)asl.CreateInstance(t.ToString());
-                                lock (InnserServices)
+                                lock (InnerServices)
                                 {
-                                    InnserServices.Add(spp);
+                                    InnerServices.Add(spp);
                                 }
 
                                 lock (PLUGINS_LOG)
@@ -414,9 +414,9 @@ namespace SharpProxyService
                 }
             }
 
-            lock (InnserServices)
+            lock (InnerServices)
             {
-                foreach (SharpProxyInnerService p in InnserServices)
+                foreach (SharpProxyInnerService p in InnerServices)
                 {
                     p.OnStart(CWD);
                 }
@@ -466,9 +466,9 @@ namespace SharpProxyService
             }
             Clients = null;            
 
-            lock (InnserServices)
+            lock (InnerServices)
             {
-                foreach (SharpProxyInnerService pg in InnserServices)
+                foreach (SharpProxyInnerService pg in InnerServices)
                 {
                     try
                     {
@@ -477,7 +477,7 @@ namespace SharpProxyService
                     catch 
                     {}
                 }
-                InnserServices.Clear();
+                InnerServices.Clear();
             }
 
             if (Plugins != null)
@@ -508,8 +508,8 @@ namespace SharpProxyService
             RCO_S = null;
             try
             {
-                Chanel.StopListening(null);
-                Chanel = null;
+                Channel.StopListening(null);
+                Channel = null;
             }
             catch
             {

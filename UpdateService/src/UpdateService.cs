@@ -6,7 +6,7 @@ namespace SharpProxyService
 	{
 		public static ProxyConfigurator Configurator;
 		public static Config MyConfig;
-		private FormServices TheFrom;
+		private FormServices TheForm;
 
 		public override void EnterConfiguratorMode(ProxyConfigurator TheConfigurator)
 		{
@@ -97,11 +97,11 @@ namespace SharpProxyService
 
 			MyConfig = null;
 
-			if (TheFrom != null)
+			if (TheForm != null)
 			{
 				try
 				{
-					TheFrom.Dispose();
+					TheForm.Dispose();
 				}
 				catch
 				{
@@ -121,21 +121,21 @@ namespace SharpProxyService
 
 		public override void Show_Setting_For_User_To_Edit(System.Windows.Forms.Form TheMDIParent_Form)
 		{
-			if (TheFrom != null)
+			if (TheForm != null)
 			{
 				try
 				{
-					TheFrom.Dispose();
+					TheForm.Dispose();
 				}
 				catch
 				{
 				}
 			}
 
-			TheFrom = new FormServices();
-			TheFrom.MdiParent = TheMDIParent_Form;
-			TheFrom.Visible = true;
-			TheFrom.WindowState = System.Windows.Forms.FormWindowState.Maximized;
+			TheForm = new FormServices();
+			TheForm.MdiParent = TheMDIParent_Form;
+			TheForm.Visible = true;
+			TheForm.WindowState = System.Windows.Forms.FormWindowState.Maximized;
 		}
 	}
 }
