@@ -5,9 +5,6 @@ using System.Windows.Forms;
 using System.Data;
 
 
-using SharpProxyService;
-
-
 namespace SharpProxyService
 {
     /// <summary>

@@ -178,11 +178,9 @@ namespace SharpProxyService
 
 
 
-                string PARSE = URL;
-
                 // Query string is cut off first so a colon or slash inside it cannot be taken as a
                 // port or path.
-                string HostPort = PARSE.Split(new char[] { Convert.ToChar("?") })[0];
+                string HostPort = URL.Split(new char[] { Convert.ToChar("?") })[0];
                 int protocolPos = HostPort.IndexOf("://");
                 // With a scheme, the host is taken after "://"; without one (as for CONNECT
                 // host:443) the whole text before "?" is host or host:port.
@@ -192,12 +190,12 @@ namespace SharpProxyService
                     HostPort = HostPort.Substring(protocolPos + 3).Split(new char[] { Convert.ToChar("/") })[0];
                     if (HostPort.IndexOf(":") > 0)
                     {
-                        Host = HostPort.Split(new char[] { (char)(Convert.ToChar(":")) })[0];
+                        Host = HostPort.Split(new char[] { Convert.ToChar(":") })[0];
                         int _Port_ = 80;
                         string X = HostPort.Replace(Host + ":", "");
                         // A port that does not parse leaves Port at 0, which the check below turns
                         // into the default.
-                        if (int.TryParse(X.Split( new char[1] { (char)(Convert.ToChar("/")) })[0], out _Port_) == true)
+                        if (int.TryParse(X.Split( new char[1] { Convert.ToChar("/") })[0], out _Port_))
                             Port = _Port_;
                     }
                     else
@@ -212,10 +210,10 @@ namespace SharpProxyService
                 {
                     if (HostPort.IndexOf(":") > 0)
                     {
-                        string[] HostParse = HostPort.Split(new char[] { (char)(Convert.ToChar(":")) });
+                        string[] HostParse = HostPort.Split(new char[] { Convert.ToChar(":") });
                         Host = HostParse[0];
                         int _Port_ = 80;
-                        if (int.TryParse(HostParse[1], out _Port_) == true)
+                        if (int.TryParse(HostParse[1], out _Port_))
                             Port = _Port_;
                     }
                     else

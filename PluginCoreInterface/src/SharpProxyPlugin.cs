@@ -23,14 +23,13 @@ namespace SharpProxyService
         /// </summary>
         public int CompareTo(object obj)
         {
-            if (obj is (SharpProxyPlugin))
+            if (obj is SharpProxyPlugin)
             {
                 SharpProxyPlugin C = (SharpProxyPlugin)obj;
                 //(-1) - если объект <
                 //0 - если равны
                 //(+1)если объект >
-                int Per = ((int)C.TheType).CompareTo((int)this.TheType);
-                return Per;
+                return ((int)C.TheType).CompareTo((int)this.TheType);
             }
             else
                 throw new Exception("What a f..?");

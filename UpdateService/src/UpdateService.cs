@@ -1,5 +1,3 @@
-using SharpProxyService;
-
 namespace SharpProxyService
 {
 	public class UpdateService : SharpProxyInnerService
@@ -33,7 +31,7 @@ namespace SharpProxyService
 			case "RECV DS":
 				{
 					MyConfig.DS = (System.Data.DataSet)Argument;
-					if (object.ReferenceEquals(Configurator, null))
+					if (Configurator == null)
 					{
 						MyConfig.SaveSettings();
 					}
@@ -48,15 +46,15 @@ namespace SharpProxyService
 				{
 					foreach (System.Data.DataRow UpdateSite in MyConfig.DS.Tables["URLS"].Rows)
 					{
-						if (MyConfig.UpdateBase((string)(UpdateSite["URL"])))
+						if (MyConfig.UpdateBase((string)UpdateSite["URL"]))
 						{
-							Reply.SendCommand("CORE", "MBOX", "Downloaded from " + (string)(UpdateSite["URL"]) + "\r\n" + "Restart the configurator and proceed the upgrading.");
+							Reply.SendCommand("CORE", "MBOX", "Downloaded from " + (string)UpdateSite["URL"] + "\r\n" + "Restart the configurator and proceed the upgrading.");
 							Reply.SendCommand("CORE", "RESTART", null);
 							break;
 						}
 						else
 						{
-							Reply.SendCommand("CORE", "MBOX", "Failed to download from " + (string)(UpdateSite["URL"]));
+							Reply.SendCommand("CORE", "MBOX", "Failed to download from " + (string)UpdateSite["URL"]);
 						}
 					}
 					break;
